@@ -979,6 +979,47 @@ namespace FENLALIA
         }
 
         /// <summary>
+        /// Numero di serie del disco del computer (WMI) - vuoto se non disponibile
+        /// </summary>
+        private static string GDN()
+        {
+            return ReadWmiProperty("SELECT SerialNumber FROM Win32_DiskDrive", "SerialNumber");
+        }
+
+        /// <summary>
+        /// Codice identificativo del processore (WMI) - vuoto se non disponibile
+        /// </summary>
+        private static string GPN()
+        {
+            return ReadWmiProperty("SELECT ProcessorId FROM Win32_Processor", "ProcessorId");
+        }
+
+        /// <summary>
+        /// Legge il primo valore non vuoto della proprietà WMI richiesta
+        /// <param name="query">Query WMI</param>
+        /// <param name="propertyName">Nome della proprietà</param>
+        /// </summary>
+        private static string ReadWmiProperty(string query, string propertyName)
+        {
+            try
+            {
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+                foreach (ManagementBaseObject item in searcher.Get())
+                {
+                    string value = item[propertyName]?.ToString().Trim();
+                    if (!string.IsNullOrWhiteSpace(value))
+                        return value;
+                }
+            }
+            catch
+            {
+                // WMI non disponibile
+            }
+
+            return string.Empty;
+        }
+
+        /// <summary>
         /// Codifica le informazioni del cliente da inserire nell'hardware code
         /// <param name="dataToEncode">Dati da codificare</param>
         /// </summary>
