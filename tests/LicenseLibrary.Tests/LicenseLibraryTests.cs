@@ -1,9 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Linq;
 using FENLALIA;
 using FENLALIA.Extensions;
 using Xunit;
